@@ -1,0 +1,1 @@
+namespace Welvinix.Diagnostics{public sealed class SteamEntry{public string GamePath,SteamExe;}}
