@@ -25,15 +25,15 @@ public static class CaptureWorkflow {
   // An initial capture must have no previous capture.
   if(mode==CaptureMode.Refresh){if(!CanRefresh(previous,captured.EndUtc)||captured.StartUtc!=previous.StartUtc||previous.AttemptId==Guid.Empty)return false;}
   else if(mode==CaptureMode.Retest){if(previous==null||captured.StartUtc<=previous.EndUtc)return false;}
-  else if(mode!=CaptureMode.Initial&&mode!=CaptureMode.InitialRecent||previous!=null)return false;
+  else if(mode!=CaptureMode.InitialAttempt&&mode!=CaptureMode.InitialRecent||previous!=null)return false;
   bool refresh=mode==CaptureMode.Refresh;
   // The refresh count is capped at 999, so the counter cannot overflow over a long session.
   captured.AttemptId=refresh?previous.AttemptId:Guid.NewGuid();captured.Origin=refresh?previous.Origin:(mode==CaptureMode.InitialRecent?CaptureOrigin.RecentWindow:CaptureOrigin.TimedAttempt);captured.RefreshCount=refresh?Math.Min(999,previous.RefreshCount+1):0;
   // An unclean restart seen in any earlier capture stays flagged on every later capture.
   captured.PriorRestartObserved|=previous!=null&&(previous.PriorRestartObserved||previous.System.Events.Any(e=>e.Kind==EventKind.UncleanRestart));
   // A refresh keeps the caller's baseline and outcome. A retest uses the previous capture as its
-  // baseline and starts with an unrecorded outcome. Step records are kept for both.
-  transition=new CaptureTransition{Current=captured,Baseline=refresh?baseline:(mode==CaptureMode.Retest?previous:null),Outcome=refresh?outcome:TrialOutcome.Unrecorded,PreserveStepRecords=refresh||mode==CaptureMode.Retest};return true;
+  // baseline and starts with a not-tested outcome. Step records are kept for both.
+  transition=new CaptureTransition{Current=captured,Baseline=refresh?baseline:(mode==CaptureMode.Retest?previous:null),Outcome=refresh?outcome:TrialOutcome.NotTested,PreserveStepRecords=refresh||mode==CaptureMode.Retest};return true;
  }
  public static string Description(Snapshot s){return L.T("CaptureWorkflow.007")+(s.Origin==CaptureOrigin.TimedAttempt?L.T("CaptureWorkflow.004"):s.Origin==CaptureOrigin.RecentWindow?L.T("CaptureWorkflow.005"):L.T("CaptureWorkflow.006"))+(s.RefreshCount>0?L.T("CaptureWorkflow.008")+Math.Min(999,s.RefreshCount).ToString()+L.T("CaptureWorkflow.009"):"");}
 }

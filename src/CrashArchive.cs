@@ -176,8 +176,8 @@ namespace Welvinix.Diagnostics
             catch { f.DumpRead = false; f.UnsupportedParts = true; f.Fault = new EventFact(); f.DumpException = ""; f.ModuleCount = 0; f.SteamOverlayListed = false; f.DumpCreatedUtc = null; f.ClientModulesChecked = false; f.GameClientModules.Clear(); }
           }
           // The archive counts as read when at least one of the two parts parsed; a valid zip
-          // holding neither is a reading failure.
-          f.Status = f.TextRead || f.DumpRead ? ArchiveStatus.Read : ArchiveStatus.ReadingFailure;
+          // holding neither is rejected.
+          f.Status = f.TextRead || f.DumpRead ? ArchiveStatus.Read : ArchiveStatus.Rejected;
         }
       }
       catch { f = new CrashArchiveFacts { Status = ArchiveStatus.Rejected }; }
@@ -299,7 +299,7 @@ namespace Welvinix.Diagnostics
     public static string Summary(CrashArchiveFacts f, Snapshot scan, bool knownNames = false)
     {
       StringBuilder s = new StringBuilder(L.T("CrashArchive.001"));
-      if (f.Status == ArchiveStatus.NotChecked) return s.AppendLine(L.T("CrashArchive.002")).ToString();
+      if (f.Status == ArchiveStatus.NotRequested) return s.AppendLine(L.T("CrashArchive.002")).ToString();
       if (f.Status == ArchiveStatus.NotFound) return s.AppendLine(L.T("CrashArchive.003")).ToString();
       if (f.Status != ArchiveStatus.Read) return s.AppendLine(L.T("CrashArchive.004")).ToString();
       s.AppendLine("ZIP " + f.EntryCount + L.T("CrashArchive.005"));

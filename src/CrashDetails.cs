@@ -193,7 +193,7 @@ namespace Welvinix.Diagnostics {
     /// </summary>
     public static bool CompleteSignature(EventFact e) {
       return e.Kind == EventKind.ApplicationCrash &&
-        e.Match == EvidenceMatch.Matched &&
+        e.Match == MatchKind.ExactPath &&
         !e.ModuleNameUnavailable &&
         !string.IsNullOrEmpty(e.ModuleIdentityToken) &&
         ValidVersion(e.AppVersionParts) &&

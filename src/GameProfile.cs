@@ -96,7 +96,7 @@ namespace Welvinix.Diagnostics {
       return symptom == GameSymptom.LowFps || symptom == GameSymptom.Stutter;
     }
 
-    public const string Guide = "https://tool-site.example/guide/pc-game-crash";
+    public const string Guide = "https://welvinix.example/guide/pc-game-crash";
     public const string PerformanceOfficial =
       "https://support.microsoft.com/en-us/windows/experience/performance-optimization/tips-to-improve-pc-performance-in-windows";
     private static GuideStep Copy(string id, string title,
@@ -205,7 +205,7 @@ namespace Welvinix.Diagnostics {
         if (a.Symptom == GameSymptom.Stutter) {
           add("game-stutter", L.T("GameProfile.059"));
         }
-        if (a.LowerGraphics == GraphicsTrial.No ||
+        if (a.LowerGraphics == GraphicsTrial.Unrecorded ||
             a.LowerGraphics == GraphicsTrial.NotTried) {
           add("game-performance", L.T("GameProfile.060"));
         } else {
@@ -234,10 +234,10 @@ namespace Welvinix.Diagnostics {
       if (s.Wilds.GameCompatibility || s.Wilds.GameAdminFlag) {
         add("game-compatibility", L.T("GameProfile.065"));
       }
-      // File checks are suggested only for Steam, when verification is No or Unknown, and never
+      // File checks are suggested only for Steam, when verification is not done or Unknown, and never
       // for performance symptoms.
       if (a.Store == GameStore.Steam &&
-          (a.Shared.Verification == VerifyResult.No ||
+          (a.Shared.Verification == VerifyResult.NotDone ||
            a.Shared.Verification == VerifyResult.Unknown)) {
         if (!IsPerformance(a.Symptom)) {
           add("files", L.T("GameProfile.066"));

@@ -400,7 +400,7 @@ namespace Welvinix.Diagnostics {
             // The measurement is stopped before the await, so the timer cannot auto-expire it and
             // Finish cannot be pressed a second time while Collect runs.
             timer.Stop(); measureStart=null;
-            await Collect(startUtc,DateTime.UtcNow,true,measurementIsRetest?CaptureMode.Retest:CaptureMode.InitialMeasurement);
+            await Collect(startUtc,DateTime.UtcNow,true,measurementIsRetest?CaptureMode.Retest:CaptureMode.InitialAttempt);
         }
         private async Task ReadRecent() {
             if (busy||measureStart!=null||!consent.Checked||targetPath==null) return;

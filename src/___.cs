@@ -141,15 +141,15 @@ namespace Welvinix.Diagnostics
             // 16384 MiB is 16 GiB. An unknown RAM size alone does not add this step, but a Windows
             // bitness known to be false does.
             if (s.Wilds.Is64BitWindows == false || (s.Wilds.InstalledRamMiB.HasValue && s.Wilds.InstalledRamMiB.Value < 16384)) add("wilds-requirements", L.T("WildsCore.051"));
-            if (a.Verification == VerifyResult.NotTried || a.Verification == VerifyResult.Unknown) add("wilds-files", L.T("WildsCore.052"));
+            if (a.Verification == VerifyResult.NotDone || a.Verification == VerifyResult.Unknown) add("wilds-files", L.T("WildsCore.052"));
             if (a.TexturePack == Answer.Yes) add("wilds-textures", L.T("WildsCore.053"));
-            // Texture and mod steps can be added twice here (Yes first, NotTried later); the
+            // Texture and mod steps can be added twice here (Yes first, Unknown later); the
             // second add is a no-op if the first already fired, so the Yes reason is kept.
             if (a.Stage == LaunchStage.GraphicsError || a.Stage == LaunchStage.ShaderPreparation || System.Linq.Enumerable.Any(s.Application.Events, e=>e.Module==ModuleKind.Graphics) || System.Linq.Enumerable.Any(s.System.Events,e=>e.Kind==EventKind.DisplayRecovery)) add("wilds-driver", L.T("WildsCore.054"));
-            if (a.TexturePack == Answer.NotTried) add("wilds-textures", L.T("WildsCore.055"));
-            // The mod step is suggested for an untried mod answer only while the trace read is not
+            if (a.TexturePack == Answer.Unknown) add("wilds-textures", L.T("WildsCore.055"));
+            // The mod step is suggested for an unanswered mod answer only while the trace read is not
             // complete.
-            if (a.Mods == Answer.NotTried && s.Wilds.TraceStatus != ReadStatus.Complete) add("wilds-mods", L.T("WildsCore.056"));
+            if (a.Mods == Answer.Unknown && s.Wilds.TraceStatus != ReadStatus.Complete) add("wilds-mods", L.T("WildsCore.056"));
             // The driver and records steps are always present at the end unless already added
             // earlier with a more specific reason.
             add("wilds-driver", L.T("WildsCore.057"));
