@@ -48,11 +48,6 @@ namespace Welvinix.Diagnostics.Tests
             return s;
         }
 
-        /// <summary>Snapshot.AttemptId is internal and the InternalsVisibleTo item is not emitted, so it is reached by reflection.</summary>
-        static readonly System.Reflection.FieldInfo AttemptField = typeof(Snapshot).GetField("AttemptId", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
-        public static Guid Attempt(Snapshot s) { return (Guid)AttemptField.GetValue(s); }
-        public static Snapshot Attempt(Snapshot s, Guid id) { AttemptField.SetValue(s, id); return s; }
-
         public static string[] Ids(IEnumerable<ActionPlanItem> plan) { return plan.Select(x => x.Step.Id).ToArray(); }
     }
 

@@ -14,7 +14,7 @@ namespace Welvinix.Diagnostics.Tests
 
         static Snapshot Stamped(Guid session, DateTime start, DateTime end)
         {
-            return F.Attempt(Cap(session, start, end), Guid.NewGuid());
+            var s = Cap(session, start, end); s.AttemptId = Guid.NewGuid(); return s;
         }
 
         [Fact]
@@ -26,21 +26,21 @@ namespace Welvinix.Diagnostics.Tests
             Assert.Same(first, t.Current);
             Assert.Null(t.Baseline);
             Assert.Equal(CaptureOrigin.TimedAttempt, first.Origin);
-            Assert.NotEqual(Guid.Empty, F.Attempt(first));
+            Assert.NotEqual(Guid.Empty, first.AttemptId);
             Assert.Equal(TrialOutcome.NotTested, t.Outcome);
             Assert.False(t.PreserveStepRecords);
 
             var recent = Cap(s, now.AddMinutes(-10), now);
             Assert.True(CaptureWorkflow.TryCommit(recent, null, null, s, false, CaptureMode.InitialRecent, TrialOutcome.NotTested, out t));
             Assert.Equal(CaptureOrigin.RecentWindow, recent.Origin);
-            Assert.NotEqual(F.Attempt(first), F.Attempt(recent));
+            Assert.NotEqual(first.AttemptId, recent.AttemptId);
 
             // A refresh rereads the same window: same start and attempt, counted, caller's baseline and outcome kept.
             var restart = F.Fact(F.Restart(now.AddMinutes(-12)), first.StartUtc, now);
             var refreshed = Cap(s, first.StartUtc, now.AddMinutes(-10), restart);
             var older = Stamped(s, now.AddMinutes(-40), now.AddMinutes(-35));
             Assert.True(CaptureWorkflow.TryCommit(refreshed, first, older, s, false, CaptureMode.Refresh, TrialOutcome.Worse, out t));
-            Assert.Equal(F.Attempt(first), F.Attempt(refreshed));
+            Assert.Equal(first.AttemptId, refreshed.AttemptId);
             Assert.Equal(CaptureOrigin.TimedAttempt, refreshed.Origin);
             Assert.Equal(1, refreshed.RefreshCount);
             Assert.Same(older, t.Baseline);
@@ -53,7 +53,7 @@ namespace Welvinix.Diagnostics.Tests
             Assert.Same(refreshed, t.Baseline);
             Assert.Equal(TrialOutcome.NotTested, t.Outcome);
             Assert.True(t.PreserveStepRecords);
-            Assert.NotEqual(F.Attempt(refreshed), F.Attempt(retest));
+            Assert.NotEqual(refreshed.AttemptId, retest.AttemptId);
             Assert.Equal(0, retest.RefreshCount);
             Assert.True(retest.PriorRestartObserved);
         }
@@ -67,7 +67,7 @@ namespace Welvinix.Diagnostics.Tests
             Func<Snapshot, Snapshot, bool, CaptureMode, bool> commit = (c, p, cancelled, mode) =>
             {
                 bool ok = CaptureWorkflow.TryCommit(c, p, null, s, cancelled, mode, TrialOutcome.NotTested, out t);
-                if (!ok) { Assert.Null(t); Assert.Equal(Guid.Empty, F.Attempt(c)); }
+                if (!ok) { Assert.Null(t); Assert.Equal(Guid.Empty, c.AttemptId); }
                 return ok;
             };
             var late = now.AddMinutes(-5);
@@ -111,7 +111,7 @@ namespace Welvinix.Diagnostics.Tests
             var after = Stamped(s, now.AddMinutes(-10), now.AddMinutes(-5));
             Func<Action<Snapshot>, string> with = change =>
             {
-                var a = Cap(s, after.StartUtc, after.EndUtc); F.Attempt(a, F.Attempt(after)); change(a);
+                var a = Cap(s, after.StartUtc, after.EndUtc); a.AttemptId = after.AttemptId; change(a);
                 return Rules.Compare(before, a, TrialOutcome.Better);
             };
             Assert.StartsWith(L.T("Core.067") + L.T("Core.063"), Rules.Compare(before, after, TrialOutcome.Better));
@@ -120,7 +120,7 @@ namespace Welvinix.Diagnostics.Tests
             Assert.Equal(L.T("Core.058"), with(a => a.Symptom = GameSymptom.Freeze));
             Assert.Equal(L.T("Core.058"), with(a => a.Game = GameKind.Wilds));
             Assert.Equal(L.T("Core.059"), with(a => a.TargetSession = Guid.NewGuid()));
-            Assert.Equal(L.T("Core.060"), with(a => F.Attempt(a, F.Attempt(before))));
+            Assert.Equal(L.T("Core.060"), with(a => a.AttemptId = before.AttemptId));
             Assert.Equal(L.T("Core.061"), with(a => a.StartUtc = before.EndUtc));
             Assert.Equal(L.T("Core.059"), Rules.Compare(Cap(Guid.Empty, before.StartUtc, before.EndUtc), Cap(Guid.Empty, after.StartUtc, after.EndUtc), TrialOutcome.Better));
             // Captures never stamped with an attempt id are not taken for the same attempt.
@@ -171,7 +171,7 @@ namespace Welvinix.Diagnostics.Tests
             Assert.Equal(new[] { ObservedChange.Same, ObservedChange.Changed, ObservedChange.Unknown }, r.Select(x => x.DriverChange).ToArray());
             Assert.Equal(new[] { ObservedChange.Same, ObservedChange.Changed, ObservedChange.Unknown }, r.Select(x => x.AdminChange).ToArray());
 
-            var sameAttempt = after("31.0.15.3699", ReadStatus.Complete, true); F.Attempt(sameAttempt, F.Attempt(before));
+            var sameAttempt = after("31.0.15.3699", ReadStatus.Complete, true); sameAttempt.AttemptId = before.AttemptId;
             var overlapping = after("31.0.15.3699", ReadStatus.Complete, true); overlapping.StartUtc = before.EndUtc;
             var otherSession = after("31.0.15.3699", ReadStatus.Complete, true); otherSession.TargetSession = Guid.NewGuid();
             j.Record("graphics", StepState.Checked, ActionOutcome.Unrecorded);
