@@ -28,7 +28,7 @@ namespace Welvinix.Diagnostics.Tests
             Assert.True(GameProfile.UsesWildsRules(GameKind.Wilds, GameSymptom.Launch));
             Assert.False(GameProfile.UsesWildsRules(GameKind.Wilds, GameSymptom.Crash));
             Assert.False(GameProfile.UsesWildsRules(GameKind.General, GameSymptom.Launch));
-            Assert.Same(WildsProfile.Steps[0].Id, GameProfile.Catalog(GameKind.Wilds, GameSymptom.Launch)[0].Id);
+            Assert.Equal(WildsProfile.Steps[0].Id, GameProfile.Catalog(GameKind.Wilds, GameSymptom.Launch)[0].Id);
             Assert.Equal(GameProfile.Steps.Length, GameProfile.Catalog(GameKind.Wilds, GameSymptom.Freeze).Length);
         }
     }
