@@ -70,8 +70,8 @@ namespace Welvinix.Diagnostics
             string raw = (Convert.ToString(value, CultureInfo.InvariantCulture) ?? "").ToUpperInvariant();
             if (raw.Contains("NVIDIA")) return "NVIDIA";
             // AMD and ATI must be whole words so names such as "ATIX" or "LAMDA" do not match; the
-            // full company name is checked as a substring.
-            if (raw.Contains("ADVANCED MICRO DEVICES") || Regex.IsMatch(raw, @"\b(AMD|ATI)\b")) return "AMD";
+            // full company name is checked as a substring, and the CPU id "AuthenticAMD" as a word.
+            if (raw.Contains("ADVANCED MICRO DEVICES") || Regex.IsMatch(raw, @"\b(AMD|ATI|AUTHENTICAMD)\b")) return "AMD";
             if (raw.Contains("INTEL")) return "Intel";
             if (raw.Contains("QUALCOMM")) return "Qualcomm";
             if (raw.Contains("MICROSOFT")) return "Microsoft";

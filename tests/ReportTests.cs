@@ -30,6 +30,8 @@ namespace Welvinix.Diagnostics.Tests
             // The export form leaves the step list out; the same object as baseline means no comparison.
             Assert.DoesNotContain(steps["graphics"].Title + ": ", Rules.BuildReport(t.Current, t.Baseline, TrialOutcome.Better, states, false));
             Assert.DoesNotContain(L.T("Core.084"), Rules.BuildReport(t.Current, t.Current, TrialOutcome.Better, states));
+            // WMI gives AMD processors as "AuthenticAMD"; AMD stays a whole word elsewhere.
+            Assert.Equal(new[] { "AMD", "other" }, new[] { "AuthenticAMD", "LAMDA" }.Select(Rules.VendorCode));
         }
 
         [Fact]
