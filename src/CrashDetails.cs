@@ -136,12 +136,13 @@ namespace Welvinix.Diagnostics {
       e.Module = e.ModuleNameUnavailable ? ModuleKind.Unknown :
         Rules.ClassifyModule(module);
       // If a module path is given, the module counts as the target only when its canonical path
-      // equals the target's. A different path keeps the ClassifyModule result. With no path, a
-      // name match alone is accepted and recorded as NameOnly.
+      // equals the target's. A different path keeps the ClassifyModule result. With no path, or
+      // the placeholder "unknown", a name match alone is accepted and recorded as NameOnly.
       if (!e.ModuleNameUnavailable &&
           string.Equals(e.LocalModuleName, Rules.FileName(target),
             StringComparison.OrdinalIgnoreCase)) {
-        if (!string.IsNullOrWhiteSpace(modulePath)) {
+        if (!string.IsNullOrWhiteSpace(modulePath) && !string.Equals(modulePath.Trim(), "unknown",
+            StringComparison.OrdinalIgnoreCase)) {
           if (Canonical(modulePath) == Canonical(target)) {
             e.Module = ModuleKind.TargetExecutable;
             e.ModuleTargetMatch = MatchKind.ExactPath;

@@ -63,6 +63,9 @@ namespace Welvinix.Diagnostics.Tests
             Assert.Equal(ModuleKind.Graphics, crash.Module);
             Assert.Equal(0x1aUL, crash.FaultOffset);
             Assert.Equal("C0000005", crash.ExceptionCode);
+            // A crash in the game's own exe whose module path is the placeholder "unknown" still matches by name.
+            var self = F.Fact(F.Crash(end.AddMinutes(-5), module: "MonsterHunterWilds.exe").Replace("</EventData>", "<Data Name='ModulePath'>unknown</Data></EventData>"), start, end);
+            Assert.Equal(ModuleKind.TargetExecutable + "/" + MatchKind.NameOnly, self.Module + "/" + self.ModuleTargetMatch);
 
             var s = F.Snap(Guid.NewGuid(), start, end, GameKind.General, GameSymptom.BlackScreen, crash);
             var plan = GameProfile.Plan(s, new GameAnswers { Symptom = GameSymptom.BlackScreen, Store = GameStore.Steam });
