@@ -230,7 +230,7 @@ namespace Welvinix.Diagnostics {
             if (targetPath != null && !journal.Bound) journal.Bind(targetPath, selectedGame, selectedSymptom);
         }
         private void ClearGameAnswers() {
-            foreach (var step in new[]{stage,worked,demo,capture,mods,textures,verify,scene,frequency,lowerGraphics}) step.SelectedIndex=0;
+            foreach (var step in new[]{stage,worked,demo,capture,mods,textures,pcIssue,verify,scene,frequency,lowerGraphics}) step.SelectedIndex=0;
         }
         private void ChangeStore() {
             if (updating) return;
