@@ -93,7 +93,7 @@ namespace Welvinix.Diagnostics {
                 s.Wilds.CrashFolderPresent = true;
                 int examined = 0;
                 foreach (string path in Directory.EnumerateFiles(folder, "*", SearchOption.TopDirectoryOnly)) {
-                    if (cancel.IsCancellationRequested) { s.Wilds.CrashFolderStatus = ReadStatus.Cancelled; return; }
+                    if (cancel.IsCancellationRequested) { s.Wilds.CrashFolderStatus = ReadStatus.Cancelled; if (readArchive) s.Archive.Status = ArchiveStatus.Cancelled; return; }
                     // At most 64 entries of any extension are looked at. The 65th sets the limit
                     // flag and Partial, and that outcome survives the Complete assignment after
                     // the loop.
