@@ -1,7 +1,3 @@
-using System.IO.Compression;
-using System.Security;
-using System.Security.Principal;
-
 namespace Welvinix.Diagnostics {
     public enum VerifyResult { NotDone, Unknown, NoFilesReacquired, FilesReacquired }
     public enum TrialOutcome { NotTested, Better, Same, Worse, Unsure }

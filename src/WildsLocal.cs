@@ -2,11 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Security;
-using System.Security.AccessControl;
-using System.Security.Cryptography;
 using System.Threading;
-using System.IO.Compression;
-using Microsoft.VisualBasic;
 using Microsoft.Win32;
 
 namespace Welvinix.Diagnostics {
