@@ -116,7 +116,7 @@ public sealed class ActionJournal {
  public byte[] Encode(){
   // Encoding an unbound journal would produce a file that Decode could never match to an install.
   if(!Bound||!Hex(salt)||!Hex(binding))throw new FormatException();
-  var root=new System.Xml.Linq.XElement("welvinix-history",new System.Xml.Linq.XAttribute("schema","2"),new System.Xml.Linq.XAttribute("game",Game==GameKind.Wilds?"2246340":"general"),new System.Xml.Linq.XAttribute("symptom",((int)Symptom).ToString(System.Globalization.CultureInfo.InvariantCulture)),new System.Xml.Linq.XAttribute("salt",salt),new System.Xml.Linq.XAttribute("binding",binding));
+  var root=new System.Xml.Linq.XElement("welvinix-history",new System.Xml.Linq.XAttribute("schema","2"),new System.Xml.Linq.XAttribute("game",Game==GameKind.Wilds?WildsProfile.AppId:"general"),new System.Xml.Linq.XAttribute("symptom",((int)Symptom).ToString(System.Globalization.CultureInfo.InvariantCulture)),new System.Xml.Linq.XAttribute("salt",salt),new System.Xml.Linq.XAttribute("binding",binding));
   foreach(var r in Records){if(!GameProfile.Catalog(Game,Symptom).Any(x=>x.Id==r.ActionId)||!KnownAction(r.ActionId)||!Consistent(r.State,r.Outcome)||!ValidEnum(r.State)||!ValidEnum(r.Outcome)||!ValidEnum(r.SteamBefore)||!ValidEnum(r.SteamAfter)||!ValidEnum(r.DriverChange)||!ValidEnum(r.AdminChange))throw new FormatException();root.Add(new System.Xml.Linq.XElement("record",new System.Xml.Linq.XAttribute("n",r.Sequence),new System.Xml.Linq.XAttribute("action",r.ActionId),new System.Xml.Linq.XAttribute("state",((int)r.State).ToString(System.Globalization.CultureInfo.InvariantCulture)),new System.Xml.Linq.XAttribute("outcome",((int)r.Outcome).ToString(System.Globalization.CultureInfo.InvariantCulture)),new System.Xml.Linq.XAttribute("steam-before",((int)r.SteamBefore).ToString(System.Globalization.CultureInfo.InvariantCulture)),new System.Xml.Linq.XAttribute("steam-after",((int)r.SteamAfter).ToString(System.Globalization.CultureInfo.InvariantCulture)),new System.Xml.Linq.XAttribute("driver",((int)r.DriverChange).ToString(System.Globalization.CultureInfo.InvariantCulture)),new System.Xml.Linq.XAttribute("admin",((int)r.AdminChange).ToString(System.Globalization.CultureInfo.InvariantCulture)),new System.Xml.Linq.XAttribute("compared",r.SameSessionComparison?"1":"0")));}
   // The strict UTF-8 encoder without a BOM throws on invalid surrogates instead of writing
   // replacement bytes.
@@ -142,9 +142,9 @@ public sealed class ActionJournal {
   var e=doc.Root;if(doc.Nodes().Any(n=>!(n is System.Xml.Linq.XElement)))throw new FormatException();
   // Five attributes exactly: schema, game, symptom, salt and binding. The binding is checked only
   // later, through Matches.
-  if(e==null||e.Name!="welvinix-history"||e.Attributes().Count()!=5||(string)e.Attribute("schema")!="2"||new[]{"2246340","general"}.Contains((string)e.Attribute("game"))==false||!Hex((string)e.Attribute("salt"))||!Hex((string)e.Attribute("binding"))||e.Nodes().Any(n=>!(n is System.Xml.Linq.XElement)))throw new FormatException();
+  if(e==null||e.Name!="welvinix-history"||e.Attributes().Count()!=5||(string)e.Attribute("schema")!="2"||new[]{WildsProfile.AppId,"general"}.Contains((string)e.Attribute("game"))==false||!Hex((string)e.Attribute("salt"))||!Hex((string)e.Attribute("binding"))||e.Nodes().Any(n=>!(n is System.Xml.Linq.XElement)))throw new FormatException();
   var journal=new ActionJournal{
-   Restored=true,Game=(string)e.Attribute("game")=="2246340"?GameKind.Wilds:GameKind.General,
+   Restored=true,Game=(string)e.Attribute("game")==WildsProfile.AppId?GameKind.Wilds:GameKind.General,
    Symptom=EnumValue<GameSymptom>(e,"symptom"),
    salt=(string)e.Attribute("salt"),binding=(string)e.Attribute("binding")};
   int n2=0;

@@ -265,7 +265,7 @@ namespace Welvinix.Diagnostics
       // Overlapping module ranges that both contain the fault address would make the faulting
       // module ambiguous.
       if (addressModules.Length > 1) throw new FormatException();
-      Module[] exes = modules.Where(delegate (Module m) { return string.Equals(Rules.FileName(m.Path), "MonsterHunterWilds.exe", StringComparison.OrdinalIgnoreCase); }).ToArray();
+      Module[] exes = modules.Where(delegate (Module m) { return string.Equals(Rules.FileName(m.Path), WildsProfile.ExeName, StringComparison.OrdinalIgnoreCase); }).ToArray();
       // Exactly one game executable must be listed, since its version is used as the application
       // version.
       if (exes.Length != 1) throw new FormatException();

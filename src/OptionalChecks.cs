@@ -56,7 +56,7 @@ namespace Welvinix.Diagnostics
                 // layout; any other layout leaves HistoryStatus Unavailable.
                 string steamCommon=Path.GetDirectoryName(dir), steamApps=Path.GetDirectoryName(steamCommon);
                 if (!string.Equals(Path.GetFileName(steamCommon), "common", StringComparison.OrdinalIgnoreCase) || !string.Equals(Path.GetFileName(steamApps), "steamapps", StringComparison.OrdinalIgnoreCase)) return;
-                string acf = LocalGuard.ReadSmall(Path.Combine(steamApps, "appmanifest_2246340.acf"), 128 * 1024);
+                string acf = LocalGuard.ReadSmall(Path.Combine(steamApps, "appmanifest_" + WildsProfile.AppId + ".acf"), 128 * 1024);
                 // The manifest's install directory must match the game's own folder name, so a
                 // manifest belonging to another library copy is not used.
                 if (!string.Equals(SteamText.InstallDirectory(acf), Path.GetFileName(dir), StringComparison.OrdinalIgnoreCase)) return;

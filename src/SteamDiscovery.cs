@@ -93,13 +93,13 @@ namespace Welvinix.Diagnostics
                 {
                     if (cancel.IsCancellationRequested) { result.Incomplete = true; break; }
                     if (!LocalGuard.Allowed(lib)) continue;
-                    string manifest = Path.Combine(lib, "steamapps", "appmanifest_2246340.acf");
+                    string manifest = Path.Combine(lib, "steamapps", "appmanifest_" + WildsProfile.AppId + ".acf");
                     if (!LocalGuard.Allowed(manifest) || !File.Exists(manifest)) continue;
                     try
                     {
                         string install = SteamText.InstallDirectory(LocalGuard.ReadSmall(manifest, 128 * 1024));
                         if (install == null) { result.Incomplete = true; continue; }
-                        string game = Path.GetFullPath(Path.Combine(lib, "steamapps", "common", install, "MonsterHunterWilds.exe"));
+                        string game = Path.GetFullPath(Path.Combine(lib, "steamapps", "common", install, WildsProfile.ExeName));
                         if (!LocalGuard.Allowed(game) || !WildsProfile.IsTarget(game)) continue;
                         SteamEntry old = System.Linq.Enumerable.FirstOrDefault(result.Entries, x => String.Equals(x.GamePath, game, StringComparison.OrdinalIgnoreCase));
                         // If the same game is found under roots with different steam.exe paths,

@@ -32,7 +32,7 @@ namespace Welvinix.Diagnostics
         {
             // The manifest must hold an AppState block whose appid matches the one in the file
             // name.
-            KvNode state; if(!SteamText.Parse(text).Children.TryGetValue("AppState",out state)||state.Text("appid")!="2246340") return LaunchHistoryKind.Unknown;
+            KvNode state; if(!SteamText.Parse(text).Children.TryGetValue("AppState",out state)||state.Text("appid")!=WildsProfile.AppId) return LaunchHistoryKind.Unknown;
             string raw=state.Text("LastPlayed"); if(string.IsNullOrEmpty(raw)||raw=="0") return LaunchHistoryKind.NoUsefulValue;
             // Only 9 or 10 digits are accepted, which keeps the value small enough for ulong and
             // AddSeconds; empty or "0" was already treated as no value.
