@@ -10,8 +10,8 @@ namespace Welvinix.Diagnostics
 {
   public static class CrashArchive
   {
-    public const int MaxZip = 8388608 /* 8MB */;
-    public const int MaxDump = (1024 * 1024 * 16);
+    public const int MaxZip = 8 * 1024 * 1024;
+    public const int MaxDump = 16 * 1024 * 1024;
     public const int MaxText = 65536;
     private sealed class Module
     {
@@ -80,7 +80,7 @@ namespace Welvinix.Diagnostics
         // Each entry is limited by its declared sizes and by a 300:1 compression ratio, so 1 MB
         // compressed may declare at most 300 MB; a nonzero size with no compressed bytes is
         // refused.
-        if (uncomp > MaxDump || comp > 8388608 || (uncomp > 0 && comp == 0) || (comp > 0 && uncomp > comp * 300UL)) throw new FormatException();
+        if (uncomp > MaxDump || comp > MaxZip || (uncomp > 0 && comp == 0) || (comp > 0 && uncomp > comp * 300UL)) throw new FormatException();
         total += uncomp;
         // The upper 16 bits of the external attributes hold the Unix mode; file type 0xA000 is a
         // symbolic link and is refused. Declared sizes together may not exceed twice MaxDump, 32

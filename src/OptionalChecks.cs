@@ -78,14 +78,14 @@ namespace Welvinix.Diagnostics
                 using (var source=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read))
                 using (var output=new MemoryStream())
                 {
-                    if (source.Length>8L*1024*1024) return new CrashArchiveFacts{Status=ArchiveStatus.Rejected};
+                    if (source.Length>CrashArchive.MaxZip) return new CrashArchiveFacts{Status=ArchiveStatus.Rejected};
                     byte[] buffer=new byte[8192];
                     for (int n; (n=source.Read(buffer,0,buffer.Length))>0;)
                     {
                         if (token.IsCancellationRequested) return new CrashArchiveFacts{Status=ArchiveStatus.Cancelled};
                         // The check runs before each write, so the buffer never exceeds 8 MiB
                         // (8,388,608 bytes).
-                        if (output.Length+n>8L*1024*1024) return new CrashArchiveFacts{Status=ArchiveStatus.Rejected};
+                        if (output.Length+n>CrashArchive.MaxZip) return new CrashArchiveFacts{Status=ArchiveStatus.Rejected};
                         output.Write(buffer,0,n);
                     }
                     return CrashArchive.Read(output.ToArray(), context);
