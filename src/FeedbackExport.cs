@@ -71,16 +71,16 @@ namespace Welvinix.Diagnostics {
             !ActionJournal.Consistent(x.State, x.Outcome))) {
         throw new FormatException();
       }
-      if (!ValidVersion(RuleVersion) || !ValidVersion(RuleVersion)) {
+      if (!ValidVersion(Rules.Version) || !ValidVersion(RuleVersion)) {
         throw new FormatException();
       }
       var sb = new StringBuilder("{\n");
-      sb.Append("  \"schema_version\": 1,\n");
+      sb.Append("  \"schema_version\": " + SchemaVersion + ",\n");
       sb.Append("  \"game_id\": \"monster-hunter-wilds\",\n");
       sb.Append("  \"symptom\": \"" + symptom + "\",\n");
       sb.Append("  \"source\": \"native-windows\",\n");
-      sb.Append("  \"tool_version\": \"0.6.0\",\n");
-      sb.Append("  \"rule_version\": \"0.6.0\"");
+      sb.Append("  \"tool_version\": \"" + Rules.Version + "\",\n");
+      sb.Append("  \"rule_version\": \"" + RuleVersion + "\"");
       if (includeEnvironment && snapshot != null) {
         string os = "unknown";
         var parts = (snapshot.Hardware.OsVersion ?? "").Split('.');

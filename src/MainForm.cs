@@ -87,7 +87,7 @@ namespace Welvinix.Diagnostics {
             AccessibleName = "Language / 言語" };
 
         internal MainForm() {
-            Text = L.T("MainForm.050") + "0.6.0"; Width = 1100; Height = 850; MinimumSize = new Size(800, 650);
+            Text = L.T("MainForm.050") + Rules.Version; Width = 1100; Height = 850; MinimumSize = new Size(800, 650);
             StartPosition = FormStartPosition.CenterScreen;
             Font = new Font("Yu Gothic UI", 10F);
             AutoScaleMode = AutoScaleMode.Dpi;
@@ -813,7 +813,7 @@ namespace Welvinix.Diagnostics {
                 // Each visible text is mapped from the previous language to the new one. Free
                 // text, the target label, the language list and list boxes are skipped.
                 TranslateControls(this,previous);
-                Text=L.T("MainForm.050")+"0.6.0";
+                Text=L.T("MainForm.050")+Rules.Version;
                 // The target label contains a local path, so it is rebuilt from its key instead of
                 // being translated.
                 targetLabel.Text=targetPath==null?L.TranslateUiText(targetLabel.Text,previous):L.T("MainForm.099")+Rules.LocalLabel(targetPath);
