@@ -141,9 +141,9 @@ namespace Welvinix.Diagnostics {
                     journal.Record(retestActionId, StepState.Tried, ActionJournal.FromTrial((TrialOutcome)outcome.SelectedIndex), baseline, current);
                     states[retestActionId]=StepState.Tried; RefreshJournal();
                 }
-                // Outcome indices 2 and 3 move the selection to the next untried step. Other
+                // Same and Worse move the selection to the next untried step. Other
                 // outcomes keep the current selection.
-                RefreshResults(outcome.SelectedIndex==2 || outcome.SelectedIndex==3);
+                RefreshResults((TrialOutcome)outcome.SelectedIndex==TrialOutcome.Same || (TrialOutcome)outcome.SelectedIndex==TrialOutcome.Worse);
             };
             guide.Click += delegate { OpenLink(false); };
             official.Click += delegate { OpenLink(true); };
@@ -269,7 +269,7 @@ namespace Welvinix.Diagnostics {
             // executable.
             if (targetPath!=null && !GameProfile.Accepts(targetPath, selectedGame)) { targetPath=null; steamExe=null; targetLabel.Text=L.T("MainForm.089"); }
             updating=true; ClearGameAnswers();
-            if (selectedGame==GameKind.Wilds) { store.SelectedIndex=1; selectedStore=GameStore.Steam; }
+            if (selectedGame==GameKind.Wilds) { store.SelectedIndex=(int)GameStore.Steam; selectedStore=GameStore.Steam; }
             updating=false;
             current=baseline=null; targetSession=Guid.NewGuid();
             // A new scope always starts a new journal, bound again only if a target is still set.
@@ -302,7 +302,7 @@ namespace Welvinix.Diagnostics {
             // Answers, Steam consent and the store are reset only when a previous target existed.
             // For the first target, answers entered beforehand are kept. Wilds always goes back to
             // Steam at index 1.
-            updating=true; if(targetPath!=null){ClearGameAnswers();steamConsent.Checked=false;store.SelectedIndex=selectedGame==GameKind.Wilds?1:0;selectedStore=(GameStore)store.SelectedIndex;}
+            updating=true; if(targetPath!=null){ClearGameAnswers();steamConsent.Checked=false;store.SelectedIndex=(int)(selectedGame==GameKind.Wilds?GameStore.Steam:GameStore.Unknown);selectedStore=(GameStore)store.SelectedIndex;}
             journal=new ActionJournal(); retestActionId=pendingRetestActionId=null; updating=false;
             // Paths are stored fully resolved so that later OrdinalIgnoreCase comparisons match
             // the same file.
@@ -425,10 +425,10 @@ namespace Welvinix.Diagnostics {
                 var wantsArchive=wildsSource&&archiveConsent.Checked;
                 // Index 1 is the Steam entry in the store combo. Steam data is read only when that
                 // entry is selected and consent is given.
-                var wantsSteam=store.SelectedIndex==1 && steamConsent.Checked;
+                var wantsSteam=(GameStore)store.SelectedIndex==GameStore.Steam && steamConsent.Checked;
                 // Selections are copied into locals so the background task does not read controls
                 // from another thread.
-                var game=selectedGame; var symptomSelection=selectedSymptom; var steamFile=store.SelectedIndex==1?steamExe:null;
+                var game=selectedGame; var symptomSelection=selectedSymptom; var steamFile=(GameStore)store.SelectedIndex==GameStore.Steam?steamExe:null;
                 var snapshot = await Task.Run(()=>WindowsCollector.Collect(targetPath,targetSession,start,end,token,steamFile,wantsTrace,wantsArchive,wantsSteam,game,symptomSelection));
                 if(IsDisposed) return;
                 // A capture is rejected when it belongs to an older targetSession or when
@@ -531,7 +531,7 @@ namespace Welvinix.Diagnostics {
             resultSummary.Text += L.T("MainForm.153");
             if(nextUntried<0) resultSummary.Text+=L.T("MainForm.154");
             if(journal.Records.Any(r=>r.Outcome==ActionOutcome.Resolved)) resultSummary.Text+=L.T("MainForm.155");
-            if(outcome.SelectedIndex==1) resultSummary.Text+=L.T("MainForm.156");
+            if((TrialOutcome)outcome.SelectedIndex==TrialOutcome.Better) resultSummary.Text+=L.T("MainForm.156");
             RefreshReport(); UpdateButtons();
         }
         private void ShowAction() {
@@ -559,7 +559,7 @@ namespace Welvinix.Diagnostics {
             language.Enabled=normal;
             consent.Enabled=profile.Enabled=symptom.Enabled=store.Enabled=normal;
             traceConsent.Enabled=archiveConsent.Enabled=normal && selectedGame==GameKind.Wilds;
-            steamConsent.Enabled=normal && store.SelectedIndex==1;
+            steamConsent.Enabled=normal && (GameStore)store.SelectedIndex==GameStore.Steam;
             chooseSteam.Enabled=normal && consent.Checked && steamConsent.Checked && steamConsent.Enabled;
             find.Enabled=normal && consent.Checked && selectedGame==GameKind.Wilds;
             choose.Enabled=normal && consent.Checked;
