@@ -23,16 +23,16 @@ namespace Welvinix.Diagnostics
     private static ushort U16(byte[] b, int p)
     {
       Bounds(b, p, 2);
-      return checked((ushort)(b[p] | (b[p + 1] << 8)));
+      return (ushort)(b[p] | b[p + 1] << 8);
     }
     private static uint U32(byte[] b, int p)
     {
       Bounds(b, p, 4);
-      return unchecked((uint)(b[p] | ((uint)b[p + 1] << 8) | (checked((uint)b[p + 2]) << 16) | (checked((uint)b[p + 3]) << 24)));
+      return b[p] | (uint)b[p + 1] << 8 | (uint)b[p + 2] << 16 | (uint)b[p + 3] << 24;
     }
     private static ulong U64(byte[] b, int p)
     {
-      return U32(b, p) | checked((ulong)U32(b, p + 4)) << 32;
+      return U32(b, p) | (ulong)U32(b, p + 4) << 32;
     }
     private static void Bounds(byte[] b, long p, long count)
     {
@@ -91,7 +91,7 @@ namespace Welvinix.Diagnostics
         // central record.
         if (U32(bytes, checked((int)local)) != 0x04034b50 || (U16(bytes, checked((int)local) + 6) & 1) != 0) throw new FormatException();
         int name = U16(bytes, p + 28), extra = U16(bytes, p + 30), comment = U16(bytes, p + 32);
-        Bounds(bytes, p + 46, (long)name + extra + comment);
+        Bounds(bytes, p + 46, name + extra + comment);
         p = checked(p + 46 + name + extra + comment);
       }
       // The walk must land exactly on the declared end of the directory, so no gap or overlap is
@@ -233,7 +233,7 @@ namespace Welvinix.Diagnostics
       uint n = U32(dump, ml);
       // Each module record is 108 bytes after a 4-byte count; for example 512 modules need 55300
       // bytes of stream.
-      if (n < 1 || n > 512 || (long)(4UL + n * 108UL) > ms) throw new FormatException();
+      if (n < 1 || n > 512 || 4UL + n * 108UL > ms) throw new FormatException();
       List<Module> modules = new List<Module>();
       for (int i = 0; i < n; i++)
       {
@@ -253,8 +253,8 @@ namespace Welvinix.Diagnostics
         // 0x0001000200030004 gives 1.2.3.4.
         if (U32(dump, p + 24) == 0xfeef04bd)
         {
-          uint ms0 = U32(dump, p + 32), ls = U32(dump, p + 36);
-          ver = new int[] { (int)(ms0 >> 16), (int)(ms0 & 0xffff), (int)(ls >> 16), (int)(ls & 0xffff) };
+          uint versionMs = U32(dump, p + 32), versionLs = U32(dump, p + 36);
+          ver = new int[] { (int)(versionMs >> 16), (int)(versionMs & 0xffff), (int)(versionLs >> 16), (int)(versionLs & 0xffff) };
         }
         modules.Add(new Module { Base = b, Size = size, Path = path, Version = ver });
       }
