@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using Microsoft.Win32;
@@ -74,7 +75,7 @@ namespace Welvinix.Diagnostics
             }
             // At most three distinct roots are checked: the registry path first, then the two
             // Program Files folders.
-            foreach (string root in System.Linq.Enumerable.Take(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Select(roots, x => Path.GetFullPath(SteamText.NormalizeLocalPath(x))), StringComparer.OrdinalIgnoreCase), 3))
+            foreach (string root in roots.Select(x => Path.GetFullPath(SteamText.NormalizeLocalPath(x))).Distinct(StringComparer.OrdinalIgnoreCase).Take(3))
             {
                 if (cancel.IsCancellationRequested) { result.Incomplete = true; break; }
                 if (!LocalGuard.Allowed(root)) continue;
@@ -86,10 +87,10 @@ namespace Welvinix.Diagnostics
                 // Steam root is still searched as a library.
                 if (LocalGuard.Allowed(vdf) && File.Exists(vdf))
                 {
-                    try { libs.AddRange(System.Linq.Enumerable.Select(SteamText.LibraryPaths(LocalGuard.ReadSmall(vdf, 1024 * 1024)), x => Path.GetFullPath(SteamText.NormalizeLocalPath(x)))); }
+                    try { libs.AddRange(SteamText.LibraryPaths(LocalGuard.ReadSmall(vdf, 1024 * 1024)).Select(x => Path.GetFullPath(SteamText.NormalizeLocalPath(x)))); }
                     catch { result.Incomplete = true; }
                 }
-                foreach (string lib in System.Linq.Enumerable.Take(System.Linq.Enumerable.Distinct(libs, StringComparer.OrdinalIgnoreCase), 16))
+                foreach (string lib in libs.Distinct(StringComparer.OrdinalIgnoreCase).Take(16))
                 {
                     if (cancel.IsCancellationRequested) { result.Incomplete = true; break; }
                     if (!LocalGuard.Allowed(lib)) continue;
@@ -101,7 +102,7 @@ namespace Welvinix.Diagnostics
                         if (install == null) { result.Incomplete = true; continue; }
                         string game = Path.GetFullPath(Path.Combine(lib, "steamapps", "common", install, WildsProfile.ExeName));
                         if (!LocalGuard.Allowed(game) || !WildsProfile.IsTarget(game)) continue;
-                        SteamEntry old = System.Linq.Enumerable.FirstOrDefault(result.Entries, x => String.Equals(x.GamePath, game, StringComparison.OrdinalIgnoreCase));
+                        SteamEntry old = result.Entries.FirstOrDefault(x => String.Equals(x.GamePath, game, StringComparison.OrdinalIgnoreCase));
                         // If the same game is found under roots with different steam.exe paths,
                         // the Steam path is cleared because it is ambiguous.
                         if (old == null) result.Entries.Add(new SteamEntry { GamePath = game, SteamExe = exe });

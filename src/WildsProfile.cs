@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Text;
 
 namespace Welvinix.Diagnostics
@@ -23,9 +24,9 @@ namespace Welvinix.Diagnostics
         /// </summary>
         public static string GameVersionText(int[] parts)
         {
-            if (parts == null || parts.Length != 4 || System.Linq.Enumerable.Any(parts, x => x < 0 || x > 65535))
+            if (parts == null || parts.Length != 4 || parts.Any(x => x < 0 || x > 65535))
                 return L.T("WildsCore.001");
-            return string.Join(" / ", System.Linq.Enumerable.Select(parts, x => x.ToString(System.Globalization.CultureInfo.InvariantCulture))) + "（major / minor / build / revision）";
+            return string.Join(" / ", parts.Select(x => x.ToString(System.Globalization.CultureInfo.InvariantCulture))) + "（major / minor / build / revision）";
         }
         public static bool IsTarget(string path)
         {
@@ -104,7 +105,7 @@ namespace Welvinix.Diagnostics
         {
             // Mirrors the whole-PC condition in Plan. A null snapshot allows a retest as long as
             // the answer is not Yes.
-            return a.WholePcIssue != Answer.Yes && (s == null || (!s.PriorRestartObserved && !System.Linq.Enumerable.Any(s.System.Events, e => e.Kind == EventKind.UncleanRestart)));
+            return a.WholePcIssue != Answer.Yes && (s == null || (!s.PriorRestartObserved && !s.System.Events.Any(e => e.Kind == EventKind.UncleanRestart)));
         }
 
         /// <summary>
@@ -117,11 +118,11 @@ namespace Welvinix.Diagnostics
             var plan = new System.Collections.Generic.List<ActionPlanItem>();
             Action<string,string> add = delegate(string id, string reason)
             {
-                if (!System.Linq.Enumerable.Any(plan, x => x.Step.Id == id)) plan.Add(new ActionPlanItem{Step=System.Linq.Enumerable.First(Steps,x=>x.Id==id),Reason=reason});
+                if (!plan.Any(x => x.Step.Id == id)) plan.Add(new ActionPlanItem{Step=Steps.First(x=>x.Id==id),Reason=reason});
             };
             // A whole-PC problem or an unclean restart returns early with only the stop and
             // records steps; no game-level step is suggested in that case.
-            if (a.WholePcIssue == Answer.Yes || s.PriorRestartObserved || System.Linq.Enumerable.Any(s.System.Events,e=>e.Kind==EventKind.UncleanRestart))
+            if (a.WholePcIssue == Answer.Yes || s.PriorRestartObserved || s.System.Events.Any(e=>e.Kind==EventKind.UncleanRestart))
             {
                 add("wilds-stop", L.T("WildsCore.041"));
                 add("wilds-records", L.T("WildsCore.042"));
@@ -130,7 +131,7 @@ namespace Welvinix.Diagnostics
             if (SteamEvidence.NeedsReview(s.Steam))
             {
                 // The reason text depends on whether any flagged module sits in the Steam root.
-                add("wilds-steam-client-review", System.Linq.Enumerable.Any(s.Steam.Modules, x=>x.Location==ModuleLocation.SteamRoot) ? L.T("WildsCore.043") : L.T("WildsCore.044"));
+                add("wilds-steam-client-review", s.Steam.Modules.Any(x=>x.Location==ModuleLocation.SteamRoot) ? L.T("WildsCore.043") : L.T("WildsCore.044"));
             }
             if (a.Stage == LaunchStage.SecurityNotice) add("wilds-security", L.T("WildsCore.045"));
             if (s.Wilds.GameAdminFlag) add("wilds-admin-flag", L.T("WildsCore.046"));
@@ -145,7 +146,7 @@ namespace Welvinix.Diagnostics
             if (a.TexturePack == Answer.Yes) add("wilds-textures", L.T("WildsCore.053"));
             // Texture and mod steps can be added twice here (Yes first, Unknown later); the
             // second add is a no-op if the first already fired, so the Yes reason is kept.
-            if (a.Stage == LaunchStage.GraphicsError || a.Stage == LaunchStage.ShaderPreparation || System.Linq.Enumerable.Any(s.Application.Events, e=>e.Module==ModuleKind.Graphics) || System.Linq.Enumerable.Any(s.System.Events,e=>e.Kind==EventKind.DisplayRecovery)) add("wilds-driver", L.T("WildsCore.054"));
+            if (a.Stage == LaunchStage.GraphicsError || a.Stage == LaunchStage.ShaderPreparation || s.Application.Events.Any(e=>e.Module==ModuleKind.Graphics) || s.System.Events.Any(e=>e.Kind==EventKind.DisplayRecovery)) add("wilds-driver", L.T("WildsCore.054"));
             if (a.TexturePack == Answer.Unknown) add("wilds-textures", L.T("WildsCore.055"));
             // The mod step is suggested for an unanswered mod answer only while the trace read is not
             // complete.
@@ -304,7 +305,7 @@ namespace Welvinix.Diagnostics
             // Only numeric keys of 1 to 3 digits are read. Each key may hold the path directly or
             // in a "path" child. Paths must pass IsLocalDirectory, duplicates are dropped ignoring
             // case, and at most 16 are kept.
-            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Take(System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Where(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(lib.Children, x => System.Text.RegularExpressions.Regex.IsMatch(x.Key, @"\A[0-9]{1,3}\z")), x => x.Value.Value ?? x.Value.Text("path")), IsLocalDirectory), StringComparer.OrdinalIgnoreCase), 16));
+            return lib.Children.Where(x => System.Text.RegularExpressions.Regex.IsMatch(x.Key, @"\A[0-9]{1,3}\z")).Select(x => x.Value.Value ?? x.Value.Text("path")).Where(IsLocalDirectory).Distinct(StringComparer.OrdinalIgnoreCase).Take(16).ToArray();
         }
         public static string NormalizeLocalPath(string path)
         {
@@ -318,9 +319,9 @@ namespace Welvinix.Diagnostics
             // Requires a drive-letter root and at most 240 characters. UNC and relative paths fail
             // this check.
             if (path == null || path.Length > 240 || !System.Text.RegularExpressions.Regex.IsMatch(path, @"\A[A-Za-z]:[\\/]")) return false;
-            if (path.Substring(3).IndexOfAny(new[] { ':', '\0', '*', '?', '"', '<', '>', '|' }) >= 0 || System.Linq.Enumerable.Any(path, char.IsControl)) return false;
+            if (path.Substring(3).IndexOfAny(new[] { ':', '\0', '*', '?', '"', '<', '>', '|' }) >= 0 || path.Any(char.IsControl)) return false;
             // Any "." or ".." segment rejects the path, so it cannot climb out of its root.
-            return !System.Linq.Enumerable.Any(path.Replace('/', '\\').Split('\\'), x => x == ".." || x == ".");
+            return !path.Replace('/', '\\').Split('\\').Any(x => x == ".." || x == ".");
         }
         public static string InstallDirectory(string text)
         {
@@ -329,7 +330,7 @@ namespace Welvinix.Diagnostics
             string value = state.Text("installdir");
             // The install folder must be one plain name: no separators, drive colon, wildcards, or
             // a trailing dot or space, and at most 120 characters.
-            if (string.IsNullOrWhiteSpace(value) || value.Length > 120 || value == "." || value == ".." || value.EndsWith(".") || value.EndsWith(" ") || value.IndexOfAny(new[] { '\\', '/', ':', '\0', '*', '?', '"', '<', '>', '|' }) >= 0 || System.Linq.Enumerable.Any(value, char.IsControl)) return null;
+            if (string.IsNullOrWhiteSpace(value) || value.Length > 120 || value == "." || value == ".." || value.EndsWith(".") || value.EndsWith(" ") || value.IndexOfAny(new[] { '\\', '/', ':', '\0', '*', '?', '"', '<', '>', '|' }) >= 0 || value.Any(char.IsControl)) return null;
             return value;
         }
     }
