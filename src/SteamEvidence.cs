@@ -46,25 +46,25 @@ namespace Welvinix.Diagnostics
         /// Steam root counts as Other. Example: "C:\STEAM\BIN\X.DLL" with root "C:\STEAM" gives
         /// Other.
         /// </summary>
-        public static ModuleLocation ClassifyLocation(string fullModulePath, string steamRoot, string windowsSystem, string windowsSystem32)
+        public static ModuleLocation ClassifyLocation(string fullModulePath, string steamRoot, string windowsSystem, string windowsX86)
         {
-            string module=Full(fullModulePath), root=Full(steamRoot), system=Full(windowsSystem), sys32=Full(windowsSystem32);
-            if (module==null || (root==null && system==null && sys32==null)) return ModuleLocation.Unknown;
+            string module=Full(fullModulePath), root=Full(steamRoot), system=Full(windowsSystem), x86=Full(windowsX86);
+            if (module==null || (root==null && system==null && x86==null)) return ModuleLocation.Unknown;
             int separator=module.LastIndexOf('\\');
             // A separator before index 3 means no folder beyond a drive root such as "C:\", so the
             // location cannot be judged.
             if (separator<3) return ModuleLocation.Unknown;
             string directory=module.Substring(0,separator);
             if (root!=null && directory==root) return ModuleLocation.SteamRoot;
-            if ((system!=null && directory==system) || (sys32!=null && directory==sys32)) return ModuleLocation.WindowsSystem;
+            if ((system!=null && directory==system) || (x86!=null && directory==x86)) return ModuleLocation.WindowsSystem;
             return ModuleLocation.Other;
         }
-        public static void AddModule(SteamFacts facts,string name,string path,string steamRoot,string system,string system32)
+        public static void AddModule(SteamFacts facts,string name,string path,string steamRoot,string system,string systemX86)
         {
             // Only names defined as modules are kept; the config file entry and unknown names are
             // ignored.
             SteamItemDefinition def=Known(name); if(def==null||!def.Module)return;
-            ModuleLocation location=ClassifyLocation(path,steamRoot,system,system32);
+            ModuleLocation location=ClassifyLocation(path,steamRoot,system,systemX86);
             // Duplicates of the same item and location are collapsed, so several steam processes
             // loading one file add a single entry.
             if (!facts.Modules.Any(x=>x.Id==def.Id && x.Location==location)) facts.Modules.Add(new SteamModuleFact{Id=def.Id,Location=location});
@@ -179,8 +179,8 @@ namespace Welvinix.Diagnostics
                             ProcessModule m=modules[i]; SteamItemDefinition def=SteamEvidence.Known(m.ModuleName);
                             if(def!=null&&def.Module)
                             {
-                                string full=m.FileName, system=Environment.GetFolderPath(Environment.SpecialFolder.System), system32=Environment.GetFolderPath(Environment.SpecialFolder.SystemX86);
-                                SteamEvidence.AddModule(facts,def.Name,full,root,system,system32);
+                                string full=m.FileName, system=Environment.GetFolderPath(Environment.SpecialFolder.System), systemX86=Environment.GetFolderPath(Environment.SpecialFolder.SystemX86);
+                                SteamEvidence.AddModule(facts,def.Name,full,root,system,systemX86);
                             }
                         }
                     }
