@@ -18,8 +18,8 @@ namespace Welvinix.Diagnostics
         /// <summary>
         /// Null when installed memory could not be read, as opposed to a known value.
         /// </summary>
-        public Nullable<long> InstalledRamMiB;
-        public Nullable<bool> Is64BitWindows;
+        public long? InstalledRamMiB;
+        public bool? Is64BitWindows;
     }
     public sealed class ActionPlanItem { public GuideStep Step; public string Reason; }
 }
