@@ -147,15 +147,15 @@ public sealed class ActionJournal {
    Restored=true,Game=(string)e.Attribute("game")==WildsProfile.AppId?GameKind.Wilds:GameKind.General,
    Symptom=EnumValue<GameSymptom>(e,"symptom"),
    salt=(string)e.Attribute("salt"),binding=(string)e.Attribute("binding")};
-  int n2=0;
+  int sequence=0;
   foreach(var x in e.Elements()){
    // Each record must be an empty element with exactly nine attributes, and at most MaxRecords
    // records are read.
-   if(++n2>MaxRecords||x.Name!="record"||x.Nodes().Any()||x.Value!=""||x.Attributes().Count()!=9)throw new FormatException();
+   if(++sequence>MaxRecords||x.Name!="record"||x.Nodes().Any()||x.Value!=""||x.Attributes().Count()!=9)throw new FormatException();
    var expected=new[]{"n","action","state","outcome","steam-before","steam-after","driver","admin","compared"};if(x.Attributes().Any(a=>!expected.Contains(a.Name.ToString())))throw new FormatException();
-   if((string)x.Attribute("n")!=n2.ToString(System.Globalization.CultureInfo.InvariantCulture)||!KnownAction((string)x.Attribute("action")))throw new FormatException();
+   if((string)x.Attribute("n")!=sequence.ToString(System.Globalization.CultureInfo.InvariantCulture)||!KnownAction((string)x.Attribute("action")))throw new FormatException();
    string comparedRaw=(string)x.Attribute("compared");if(comparedRaw!="0"&&comparedRaw!="1")throw new FormatException();
-   var r=new ActionRecord{Sequence=n2,ActionId=(string)x.Attribute("action"),State=EnumValue<StepState>(x,"state"),Outcome=EnumValue<ActionOutcome>(x,"outcome"),SteamBefore=EnumValue<SteamObservation>(x,"steam-before"),SteamAfter=EnumValue<SteamObservation>(x,"steam-after"),DriverChange=EnumValue<ObservedChange>(x,"driver"),AdminChange=EnumValue<ObservedChange>(x,"admin"),SameSessionComparison=comparedRaw=="1"};
+   var r=new ActionRecord{Sequence=sequence,ActionId=(string)x.Attribute("action"),State=EnumValue<StepState>(x,"state"),Outcome=EnumValue<ActionOutcome>(x,"outcome"),SteamBefore=EnumValue<SteamObservation>(x,"steam-before"),SteamAfter=EnumValue<SteamObservation>(x,"steam-after"),DriverChange=EnumValue<ObservedChange>(x,"driver"),AdminChange=EnumValue<ObservedChange>(x,"admin"),SameSessionComparison=comparedRaw=="1"};
    if(!GameProfile.Catalog(journal.Game,journal.Symptom).Any(c=>c.Id==r.ActionId)||!Consistent(r.State,r.Outcome))throw new FormatException();
    // Without a comparison, all evidence fields must be at their defaults. This is the same shape
    // that Record produces.
