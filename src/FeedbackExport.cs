@@ -98,11 +98,11 @@ namespace Welvinix.Diagnostics {
           Rules.VendorCode(x.Vendor)).Distinct().ToArray();
         // No GPUs or mixed vendors give "unknown". A single vendor other than the three named
         // gives "other".
-        var same = vendors.Length == 1 ?
+        var gpuVendor = vendors.Length == 1 ?
           vendors[0] == "NVIDIA" ? "nvidia" :
           vendors[0] == "AMD" ? "amd" :
           vendors[0] == "Intel" ? "intel" : "other" : "unknown";
-        sb.Append(",\n  \"gpu_vendor\": \"" + same + "\"");
+        sb.Append(",\n  \"gpu_vendor\": \"" + gpuVendor + "\"");
         var versions = snapshot.Hardware.Gpus
           .Select(x => x.DriverVersion).Distinct().ToArray();
         // The driver version is left out unless every GPU shares one value that passes both
