@@ -135,14 +135,15 @@ namespace Welvinix.Diagnostics {
       e.FaultOffset = Offset(offset);
       e.Module = e.ModuleNameUnavailable ? ModuleKind.Unknown :
         Rules.ClassifyModule(module);
+      bool pathKnown = !string.IsNullOrWhiteSpace(modulePath) &&
+        !string.Equals(modulePath.Trim(), "unknown", StringComparison.OrdinalIgnoreCase);
       // If a module path is given, the module counts as the target only when its canonical path
       // equals the target's. A different path keeps the ClassifyModule result. With no path, or
       // the placeholder "unknown", a name match alone is accepted and recorded as NameOnly.
       if (!e.ModuleNameUnavailable &&
           string.Equals(e.LocalModuleName, Rules.FileName(target),
             StringComparison.OrdinalIgnoreCase)) {
-        if (!string.IsNullOrWhiteSpace(modulePath) && !string.Equals(modulePath.Trim(), "unknown",
-            StringComparison.OrdinalIgnoreCase)) {
+        if (pathKnown) {
           if (Canonical(modulePath) == Canonical(target)) {
             e.Module = ModuleKind.TargetExecutable;
             e.ModuleTargetMatch = MatchKind.ExactPath;
@@ -161,9 +162,7 @@ namespace Welvinix.Diagnostics {
       // Hashes the path when one is known, otherwise the name. The PATH:/NAME: prefixes keep a
       // name and a path with the same text from hashing alike.
       if (!e.ModuleNameUnavailable) {
-        var input = string.IsNullOrWhiteSpace(modulePath) ||
-          string.Equals(modulePath.Trim(), "unknown",
-            StringComparison.OrdinalIgnoreCase) ?
+        var input = !pathKnown ?
           "NAME:" + e.LocalModuleName.ToUpperInvariant() :
           "PATH:" + Canonical(modulePath);
         using (var sha = SHA256.Create()) {
